@@ -314,7 +314,7 @@ namespace ZalbeRio
             Check("capture: margins of 10% are absorbed", Cap(new[] { .1, .1, .8, .8 }).Count == 1);
 
             // a window over a maximized one makes no window-less slivers
-            var so = Cap(new[] { .3, .3, .4, .4 }, new[] { 0, 0, 1, 1 });
+            var so = Cap(new[] { .3, .3, .4, .4 }, new[] { 0, 0, 1.0, 1 });
             Check("capture: a small window over a maximized one makes no desktop slivers " + so, Ok(so) && so.Count <= 2);
 
             // staircase windows give few zones

@@ -38,6 +38,9 @@ namespace ZalbeRio
             catch (Exception e) { Log.Write("startup: " + e.Message); }
         }
 
+        [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+        class ShellLink { }   // the shell's CLSID_ShellLink
+
         [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown), Guid("000214F9-0000-0000-C000-000000000046")]
         interface IShellLinkW
         {

@@ -50,7 +50,7 @@ namespace ZalbeRio {
                     (s.Primary ? " primary" : "") +
                     ", layout " + LayoutStore.Layout(s).Name + " (" + LayoutStore.Layout(s).Id + ")" +
                     ", wheel " + (LayoutStore.OwnWheel(s)
-                        ? string.Join(",", Array.ConvertAll(LayoutStore.Wheel(s), l => l.Id))
+                        ? string.Join(",", LayoutStore.Wheel(s).ConvertAll(l => l.Id))
                         : "all"));
             }
             sb.AppendLine("custom layouts: " + CustomLayouts.All.Count);
@@ -276,7 +276,7 @@ namespace ZalbeRio {
         }
 
         static string ShortMode(TriggerSpec t) {
-            if (t.Kind == TriggerSpec.KIND_MOUSE) return "Read straight from the mouse.";
+            if (t.Kind == TriggerKind.Mouse) return "Read straight from the mouse.";
             if (t.IsModifierOnly) return "Hold it on its own; shortcuts that use it still work.";
             if (t.Vk == Vk.CAPITAL) return "Holding it no longer toggles caps.";
             return "A hotkey from your keyboard or mouse app.";
@@ -353,7 +353,7 @@ namespace ZalbeRio {
         }
 
         static string Article(TriggerSpec t) {
-            return t.Kind == TriggerSpec.KIND_MOUSE ? "the " + t.Describe() : t.Describe();
+            return t.Kind == TriggerKind.Mouse ? "the " + t.Describe() : t.Describe();
         }
 
         void OnResult(string line) {

@@ -58,10 +58,10 @@ namespace ZalbeRio
         public static bool CaptureAndEdit(Screen s, IWin32Window owner, Action<string> say)
         {
             string note;
-            SplitTree t = Capture.Of(s, out note);
+            SplitTree t = ZalbeRio.Capture.Of(s, out note);
             if (t == null) { say("No app windows to capture on that monitor. Arrange some there first."); return false; }
             Log.Write("capture: " + s.DeviceName + " " + note + " -> " + t);
-            using (var form = new LayoutEditor(s, t, Capture.NextName(), note))
+            using (var form = new LayoutEditor(s, t, ZalbeRio.Capture.NextName(), note))
             {
                 if (owner == null) { form.ShowInTaskbar = true; form.TopMost = true; }
                 return form.ShowDialog(owner) == DialogResult.OK;

@@ -64,7 +64,7 @@ namespace ZalbeRio
             var refused = Placement.Refuse(target);
             if (refused != null)
             {
-                if (trigger.Kind == TriggerKind.Modifier || trigger.Vk == 0x14)
+                if (trigger.Kind == TriggerKind.Mouse || trigger.Vk == 0x14)
                     Input.PassThrough(trigger);
                 Report("RESULT skipped - " + refused, "");
                 return;
@@ -206,13 +206,13 @@ namespace ZalbeRio
                     case SessionInput.Abort:
                         Finish("aborted - a shortcut, a click, or a fullscreen app came to the front");
                         return;
-                    case SessionInput.Left:
+                    case SessionInput.LeftDown:
                         if (Shown) { Place("left click"); return; }
                         break;
-                    case SessionInput.Right:
+                    case SessionInput.RightDown:
                         if (Shown) { Finish("cancelled - right click"); return; }
                         break;
-                    case SessionInput.Middle:
+                    case SessionInput.MiddleDown:
                         if (Shown) { Throw("middle click"); return; }
                         break;
                     case SessionInput.Wheel:
@@ -307,7 +307,7 @@ namespace ZalbeRio
             if (tap == TapAction.PassThrough)
             {
                 End();
-                if (Trigger.Kind == TriggerKind.Modifier || Trigger.Vk == 0x14)
+                if (Trigger.Kind == TriggerKind.Mouse || Trigger.Vk == 0x14)
                     Input.PassThrough(Trigger);
                 Report("RESULT ok - tap: passed through (" + Trigger.PassThroughLabel + ")", took);
                 return;

@@ -1,0 +1,50 @@
+// Stands in for Windows starting Thumbtile.exe: under Mono it gives WinForms the
+// message-only parent Windows has (HWND_MESSAGE), points the server URLs at the
+// ones named in the environment, then runs the program's own Main.
+//   mono Launch.exe path/to/Thumbtile.exe [arguments...]
+using System;
+using System.Collections;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Windows.Forms;
+
+static class Launch
+{
+    // The hidden window that stands under HWND_MESSAGE for the whole run.
+    static NativeWindow parent;
+
+    [STAThread]
+    static int Main(string[] args)
+    {
+        var exe = Assembly.LoadFrom(args[0]);
+        MessageParent();
+        PointAt(exe, "ZalbeRio.TrialServer", "THUMBTILE_TRIAL_URL");
+        PointAt(exe, "ZalbeRio.License", "THUMBTILE_LICENSE_URL");
+        PointAt(exe, "ZalbeRio.Updates", "THUMBTILE_UPDATE_URL");
+
+        var main = exe.GetType("ZalbeRio.AppHost", true).GetMethod("Main", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+        var rest = new string[args.Length - 1];
+        Array.Copy(args, 1, rest, 0, rest.Length);
+        try { return (int)main.Invoke(null, new object[] { rest }); }
+        catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
+    }
+
+    // Mono can't create a window under HWND_MESSAGE (-3): a hidden window of
+    // its own is entered under that handle in WinForms' table of windows, so
+    // CreateParams.Parent = -3 makes a child of it that is never shown.
+    static void MessageParent()
+    {
+        parent = new NativeWindow();
+        parent.CreateHandle(new CreateParams { Caption = "HWND_MESSAGE" });
+        var windows = (Hashtable)typeof(Control).Assembly.GetType("System.Windows.Forms.Hwnd", true)
+            .GetField("windows", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        lock (windows) windows[new IntPtr(-3)] = windows[parent.Handle];
+    }
+
+    static void PointAt(Assembly exe, string type, string variable)
+    {
+        var url = Environment.GetEnvironmentVariable(variable);
+        if (string.IsNullOrEmpty(url)) return;
+        exe.GetType(type, true).GetField("Url", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).SetValue(null, url);
+    }
+}
