@@ -34,12 +34,17 @@ namespace ZalbeRio
             Input.Start();
             Input.Apply(Settings.Trigger);
             Haptics.Start();
-            TrialServer.CheckLater(10, true, () => { Entitlement.RaiseChanged(); RefreshTray(); });
+            TrialServer.CheckLater(10, true, TrialChecked);
             Updates.CheckLater(60, false);
             SystemEvents.DisplaySettingsChanged += (s, e) => MonitorNames.Refresh();
-            // the clock's high-water mark moves on while the program runs
-            var touch = new Timer { Interval = 3600 * 1000, Enabled = true };
-            touch.Tick += (s, e) => Entitlement.Touch();
+            // while it runs: the clock's high-water mark moves on, and the daily asks come round
+            var hourly = new Timer { Interval = 3600 * 1000, Enabled = true };
+            hourly.Tick += (s, e) =>
+            {
+                Entitlement.Touch();
+                TrialServer.CheckLater(0, true, TrialChecked);
+                Updates.CheckLater(0, false);
+            };
 
             tray = new NotifyIcon { Text = Product.Name, ContextMenuStrip = Menu() };
             tray.MouseClick += (s, e) => { if (e.Button == MouseButtons.Left) OpenMain(); };
@@ -50,6 +55,12 @@ namespace ZalbeRio
             else if (!args.Contains("--background")) SettingsWindow.Open();
             Application.Run();
             return 0;
+        }
+
+        private static void TrialChecked()
+        {
+            Entitlement.RaiseChanged();
+            RefreshTray();
         }
 
         private static ContextMenuStrip Menu()

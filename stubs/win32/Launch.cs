@@ -1,6 +1,7 @@
 // Stands in for Windows starting Thumbtile.exe: under Mono it gives WinForms the
-// message-only parent Windows has (HWND_MESSAGE), points the server URLs at the
-// ones named in the environment, then runs the program's own Main.
+// message-only parent Windows has (HWND_MESSAGE) and the machine id Windows keeps
+// (MachineGuid), points the server URLs at the ones named in the environment, then
+// runs the program's own Main.
 //   mono Launch.exe path/to/Thumbtile.exe [arguments...]
 using System;
 using System.Collections;
@@ -18,6 +19,7 @@ static class Launch
     {
         var exe = Assembly.LoadFrom(args[0]);
         MessageParent();
+        MachineGuid();
         PointAt(exe, "ZalbeRio.TrialServer", "THUMBTILE_TRIAL_URL");
         PointAt(exe, "ZalbeRio.License", "THUMBTILE_LICENSE_URL");
         PointAt(exe, "ZalbeRio.Updates", "THUMBTILE_UPDATE_URL");
@@ -39,6 +41,17 @@ static class Launch
         var windows = (Hashtable)typeof(Control).Assembly.GetType("System.Windows.Forms.Hwnd", true)
             .GetField("windows", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
         lock (windows) windows[new IntPtr(-3)] = windows[parent.Handle];
+    }
+
+    // Windows names every installation with a GUID; Mono's registry starts without one.
+    static void MachineGuid()
+    {
+        try
+        {
+            using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Cryptography"))
+                if (k.GetValue("MachineGuid") == null) k.SetValue("MachineGuid", Guid.NewGuid().ToString());
+        }
+        catch { }   // a registry this user may not write: the program runs without a machine id
     }
 
     static void PointAt(Assembly exe, string type, string variable)
