@@ -18,7 +18,7 @@ namespace ZalbeRio.Tests
     // the trial's registry key is cleared before and after.
     class Fresh : IDisposable
     {
-        public static readonly string Root = Up(AppDomain.CurrentDomain.BaseDirectory);
+        public static readonly string Root = Up(Path.GetDirectoryName(typeof(Fresh).Assembly.Location));
         public readonly string Dir = Temp();
 
         static string Up(string d) { return File.Exists(Path.Combine(d, "stubs", "run")) ? d : Up(Path.GetDirectoryName(d.TrimEnd('/'))); }
@@ -28,6 +28,11 @@ namespace ZalbeRio.Tests
             var d = Path.Combine(Path.GetTempPath(), "tt-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(d);
             return d;
+        }
+
+        public static void Gone(string dir)
+        {
+            try { Directory.Delete(dir, true); } catch (IOException) { }
         }
 
         public Fresh()
@@ -48,10 +53,13 @@ namespace ZalbeRio.Tests
 
         public string At(string name) { return Path.Combine(Dir, name); }
 
+        public string Log { get { return string.Join("\n", Server.Lines(At("log.txt"))); } }
+
         public void Dispose()
         {
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Thumbtile", false);
+            Gone(Dir);
         }
     }
 
@@ -157,7 +165,11 @@ namespace ZalbeRio.Tests
             Process.Start(new ProcessStartInfo("kill", sig + " -- -" + group) { UseShellExecute = false }).WaitForExit();
         }
 
-        public void Dispose() { Stop(p); }
+        public void Dispose()
+        {
+            Stop(p);
+            Fresh.Gone(State);
+        }
     }
 
     // The built program run through the Windows stand-in (stubs/run), as a new user starts it:
@@ -173,6 +185,7 @@ namespace ZalbeRio.Tests
         public string Desk { get { return Path.Combine(Home, "desk.txt"); } }
         public string Log { get { return string.Join("\n", Server.Lines(Path.Combine(Data, "log.txt"))); } }
         public string Win32Log { get { return string.Join("\n", Server.Lines(Path.Combine(Home, "win32.log"))); } }
+        public string Output { get { return string.Join("\n", Server.Lines(Path.Combine(Home, "out.txt"))); } }
 
         // settings: settings.ini lines, or null for a first start; desk: desk lines; feed: after a 3 s wait
         public Run(string args, string settings = null, string desk = "", string feed = "", Server server = null, string xvfb = null)
@@ -196,7 +209,7 @@ namespace ZalbeRio.Tests
         public void Wait(Func<bool> ok, string what, int ms = 30000)
         {
             Assert.True(UiTest.Until(ok, ms), what + "\n--- log.txt:\n" + Log + "\n--- win32.log:\n" + Win32Log
-                + "\n--- desk:\n" + string.Join("\n", Server.Lines(Desk)) + "\n--- output:\n" + string.Join("\n", Server.Lines(Path.Combine(Home, "out.txt"))));
+                + "\n--- desk:\n" + string.Join("\n", Server.Lines(Desk)) + "\n--- output:\n" + Output);
         }
 
         // Whether a window of that title is on the screen (the display the run shares with the tests).
@@ -215,6 +228,7 @@ namespace ZalbeRio.Tests
         {
             Server.Stop(P);
             if (own != null) own.Dispose();
+            Fresh.Gone(Home);
         }
     }
 }

@@ -36,7 +36,7 @@ namespace ZalbeRio.Tests
         }
 
         [Fact]
-        public void J2_PauseStopsSnappingAndGreysTheIcon()
+        public void J2_PauseAndResumeGreyTheTrayIcon()
         {
             using (var d = new Fresh())
             {
@@ -57,7 +57,7 @@ namespace ZalbeRio.Tests
                 }
                 AppHost.SetPaused(false);
                 Assert.False(Input.Paused);
-                Assert.Contains("resumed", File.ReadAllText(d.At("log.txt")));
+                Assert.Contains("resumed", d.Log);
             }
         }
 
@@ -292,7 +292,7 @@ namespace ZalbeRio.Tests
                 Assert.Contains("RESULT cancelled - right click", results[0]);
                 Assert.Contains("(Thirds)", results[1]);   // the wheel's next layout after Halves
                 Assert.Contains("RESULT ok - thrown to monitor 2 (middle click)", results[2]);
-                Assert.True(int.Parse(DeskLine(r).Split('\t')[3]) >= 1280, "not on the second monitor: " + DeskLine(r));
+                Assert.True(int.Parse(DeskLine(r).Split('\t')[6]) > 800, "not on the portrait monitor: " + DeskLine(r));
             }
         }
 
@@ -329,7 +329,7 @@ namespace ZalbeRio.Tests
             {
                 srv.PointAtMe();
                 Updates.CheckLater(0, true);
-                Assert.True(Until(() => Updates.Ready != null, 20000), File.ReadAllText(d.At("log.txt")));
+                Assert.True(Until(() => Updates.Ready != null, 20000), d.Log);
                 Assert.Equal("9.9.9", Updates.Available);
                 Assert.True(File.Exists(Updates.Ready));
                 var w = SettingsWindow.CreateOffscreen();
@@ -346,8 +346,8 @@ namespace ZalbeRio.Tests
                 Updates.Ready = Updates.Available = null;
                 Settings.UpdatePending = "";
                 Updates.CheckLater(0, true);
-                Assert.True(Until(() => File.ReadAllText(d.At("log.txt")).Contains("9.9.9 refused: changed since it was signed"), 20000),
-                    File.ReadAllText(d.At("log.txt")));
+                Assert.True(Until(() => d.Log.Contains("9.9.9 refused: changed since it was signed"), 20000),
+                    d.Log);
                 Assert.Null(Updates.Ready);
             }
         }
@@ -357,16 +357,17 @@ namespace ZalbeRio.Tests
         {
             var dir = Fresh.Temp();
             var desk = "0x2001|Mail - Inbox|Mail|0|0|600|700|normal\n0x2002|Web|Web|600|0|600|700|normal\n";
-            using (var r = new Run("--render " + dir, "setup_done=1", desk))
+            using (var r = new Run("--render " + dir, "setup_done=1", desk, "", null, "-screen 0 1280x1024x24"))
             {
                 r.Wait(() => r.P.HasExited, "--render did not end", 60000);
-                Assert.Equal(0, r.P.ExitCode);
+                Assert.True(r.P.ExitCode == 0, r.Output);
             }
             var names = new[] { "trigger", "layouts", "behavior", "haptics", "license", "about" }.Select(p => "settings-" + p)
                 .Concat(new[] { "setup-0", "setup-1", "setup-2", "setup-3", "editor", "editor-captured" });
             foreach (var n in names)
                 using (var png = Image.FromFile(Path.Combine(dir, n + ".png")))
                     Assert.True(png.Width >= 600 && png.Height >= 300, n + " is " + png.Size);
+            Fresh.Gone(dir);
         }
     }
 }

@@ -65,15 +65,17 @@ static unsigned tick(void)
 
 static void *mono(const char *name) { return dlsym(RTLD_DEFAULT, name); }
 
-/* Attaches this thread to the root domain and finds a class in a loaded image. */
+/* Attaches a thread of ours to the root domain (the runtime's own keep theirs) and
+ * finds a class in a loaded image. */
 void *runtime_class(const char *image, const char *ns, const char *name)
 {
     void *(*root)(void) = mono("mono_get_root_domain");
+    void *(*current)(void) = mono("mono_domain_get");
     void *(*attach)(void *) = mono("mono_thread_attach");
     void *(*loaded)(const char *) = mono("mono_image_loaded");
     void *(*find)(void *, const char *, const char *) = mono("mono_class_from_name");
-    if (!root || !attach || !loaded || !find) return NULL;
-    attach(root());
+    if (!root || !current || !attach || !loaded || !find) return NULL;
+    if (!current()) attach(root());
     void *img = loaded(image);
     return img ? find(img, ns, name) : NULL;
 }
