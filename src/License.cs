@@ -28,13 +28,7 @@ namespace ZalbeRio
             var r = await Ask("activate", key, "");
             if (r.Ok && !string.IsNullOrEmpty(r.ActivationId) && !r.Revoked)
             {
-                Settings.LicenseKey = key;
-                Settings.ActivationId = r.ActivationId;
-                Settings.LicenseCheckedTicks = DateTime.UtcNow.Ticks;
-                Settings.Save();
-                Log.Write("license: activated");
-                Entitlement.RaiseChanged();
-                AppHost.RefreshTray();
+                Store(key, r.ActivationId, "activated");
                 return null;
             }
             Log.Write("license: activation refused (" + Reason(r) + ")");
@@ -51,14 +45,20 @@ namespace ZalbeRio
                 Log.Write("license: removal refused (" + Reason(r) + ")");
                 return Reason(r);
             }
-            Settings.LicenseKey = "";
-            Settings.ActivationId = "";
+            Store("", "", "removed from this PC");
+            return null;
+        }
+
+        // Keeps what the server said and tells whoever shows the tier.
+        private static void Store(string key, string activationId, string what)
+        {
+            Settings.LicenseKey = key;
+            Settings.ActivationId = activationId;
             Settings.LicenseCheckedTicks = DateTime.UtcNow.Ticks;
             Settings.Save();
-            Log.Write("license: removed from this PC");
+            Log.Write("license: " + what);
             Entitlement.RaiseChanged();
             AppHost.RefreshTray();
-            return null;
         }
 
         private static string Reason(LicenseResult r)
