@@ -70,7 +70,7 @@ def build_installer(state, version):
     src, plain = os.path.join(state, "setup.cs"), os.path.join(state, "setup-unsigned.exe")
     key, cert = os.path.join(state, "signer.key"), os.path.join(state, "signer.pem")
     with open(src, "w") as f:
-        f.write('class Setup { static void Main() { System.Console.WriteLine("Thumbtile %s setup"); } }\n' % version)
+        f.write('class Setup { static void Main(string[] a) { System.Console.WriteLine("Thumbtile %s setup " + string.Join(" ", a)); } }\n' % version)
     for cmd in (["mcs", "-out:" + plain, src],
                 ["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "2", "-keyout", key, "-out", cert,
                  "-subj", "/CN=Example Software/O=Example Software",

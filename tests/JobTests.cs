@@ -293,6 +293,15 @@ namespace ZalbeRio.Tests
                 Assert.Contains("(Thirds)", results[1]);   // the wheel's next layout after Halves
                 Assert.Contains("RESULT ok - thrown to monitor 2 (middle click)", results[2]);
                 Assert.True(int.Parse(DeskLine(r).Split('\t')[6]) > 800, "not on the portrait monitor: " + DeskLine(r));
+
+                // a fullscreen window comes to the front: the guard stands the hooks down, and a hold moves nothing
+                var before = File.ReadAllText(r.Desk);
+                File.WriteAllText(r.Desk, "0x3001\tGame\tGame\t0\t0\t1280\t800\tfull\n" + before);
+                r.Wait(() => r.Log.Contains("guard: fullscreen app in front - hooks released"), "the guard did not stand down");
+                File.AppendAllText(Path.Combine(r.Home, "feed.txt"), hold.Replace(";", "\n") + "xup 1\n");
+                Thread.Sleep(2500);
+                Assert.Equal(3, r.Log.Split('\n').Count(l => l.Contains("RESULT")));
+                Assert.EndsWith(before, File.ReadAllText(r.Desk));
             }
         }
 

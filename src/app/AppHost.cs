@@ -44,6 +44,8 @@ namespace ZalbeRio
                 Entitlement.Touch();
                 TrialServer.CheckLater(0, true, TrialChecked);
                 Updates.CheckLater(0, false);
+                // a downloaded update installs while the user is away (ten minutes without input)
+                if (Updates.Ready != null && Native.IdleMs >= 600 * 1000) Updates.Install(true);
             };
 
             tray = new NotifyIcon { Text = Product.Name, ContextMenuStrip = Menu() };
@@ -65,7 +67,7 @@ namespace ZalbeRio
 
         private static ContextMenuStrip Menu()
         {
-            var menu = new ContextMenuStrip { Renderer = new DarkMenuRenderer(), ShowImageMargin = false, Font = Ui.F(13f) };
+            var menu = new ContextMenuStrip { Renderer = new DarkMenuRenderer(), ShowImageMargin = false, ShowCheckMargin = true, Font = Ui.F(13f) };
             menu.Items.Add("Settings", null, (s, e) => SettingsWindow.Open());
             menu.Items.Add("Layouts", null, (s, e) => SettingsWindow.Open("layouts"));
             menu.Items.Add("License", null, (s, e) => SettingsWindow.Open("license"));
@@ -147,6 +149,10 @@ namespace ZalbeRio
             Haptics.RestoreSavedNow();
             tray.Visible = false;
             tray.Dispose();
+            // the overlays let go of their surfaces on their own thread before GDI+ goes down with the program
+            var gone = new System.Threading.ManualResetEvent(false);
+            Stage.Post(() => { foreach (var o in Stage.Overlays) o.Dispose(); gone.Set(); });
+            gone.WaitOne(2000);
             Application.Exit();
         }
 

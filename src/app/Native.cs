@@ -53,6 +53,9 @@ namespace ZalbeRio
         [StructLayout(LayoutKind.Sequential)]
         struct INPUT { public int type; public InputUnion u; }
 
+        [StructLayout(LayoutKind.Sequential)]
+        struct LASTINPUTINFO { public uint cbSize, dwTime; }
+
         [DllImport("user32.dll", EntryPoint = "SetWindowsHookExW", SetLastError = true)]
         public static extern IntPtr SetWindowsHookEx(int id, HookProc proc, IntPtr mod, uint thread);
         [DllImport("user32.dll")] public static extern IntPtr CallNextHookEx(IntPtr hook, int code, IntPtr wp, IntPtr lp);
@@ -64,6 +67,7 @@ namespace ZalbeRio
         [DllImport("user32.dll")] public static extern bool UnregisterHotKey(IntPtr h, int id);
         [DllImport("user32.dll")] static extern short GetAsyncKeyState(int vk);
         [DllImport("user32.dll", SetLastError = true)] static extern uint SendInput(uint n, INPUT[] inputs, int size);
+        [DllImport("user32.dll")] static extern bool GetLastInputInfo(ref LASTINPUTINFO info);
         [DllImport("user32.dll")] public static extern IntPtr GetForegroundWindow();
         [DllImport("user32.dll")] public static extern bool SetForegroundWindow(IntPtr h);
         [DllImport("user32.dll")] public static extern IntPtr GetAncestor(IntPtr h, uint flags);
@@ -105,6 +109,16 @@ namespace ZalbeRio
             var i = new INPUT { type = 0 };
             i.u.mi = new MOUSEINPUT { mouseData = data, dwFlags = flags, extra = InjectTag };
             SendInput(1, new[] { i }, Marshal.SizeOf(typeof(INPUT)));
+        }
+
+        // How long there has been no keyboard or mouse input, in milliseconds.
+        public static uint IdleMs
+        {
+            get
+            {
+                var i = new LASTINPUTINFO { cbSize = (uint)Marshal.SizeOf(typeof(LASTINPUTINFO)) };
+                return GetLastInputInfo(ref i) ? (uint)Environment.TickCount - i.dwTime : 0;
+            }
         }
 
         public static string ClassOf(IntPtr h)

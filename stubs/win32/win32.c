@@ -66,7 +66,7 @@ static unsigned tick(void)
 static void *mono(const char *name) { return dlsym(RTLD_DEFAULT, name); }
 
 /* Attaches a thread of ours to the root domain (the runtime's own keep theirs) and
- * finds a class in a loaded image. */
+ * finds a class in a loaded image (NULL: the launcher's own). */
 void *runtime_class(const char *image, const char *ns, const char *name)
 {
     void *(*root)(void) = mono("mono_get_root_domain");
@@ -75,8 +75,9 @@ void *runtime_class(const char *image, const char *ns, const char *name)
     void *(*loaded)(const char *) = mono("mono_image_loaded");
     void *(*find)(void *, const char *, const char *) = mono("mono_class_from_name");
     if (!root || !current || !attach || !loaded || !find) return NULL;
+    void *(*main)(void) = mono("mono_assembly_get_main"), *(*image_of)(void *) = mono("mono_assembly_get_image");
     if (!current()) attach(root());
-    void *img = loaded(image);
+    void *img = image ? loaded(image) : image_of(main());
     return img ? find(img, ns, name) : NULL;
 }
 
@@ -91,22 +92,6 @@ int runtime_call(void *method, void **args, void *out, size_t size)
     if (exc || !r) return 0;
     if (out) memcpy(out, unbox(r), size);
     return 1;
-}
-
-/* XplatUIX11's own idea of the active window, else of the focused one (without a
- * window manager it has only that): our windows only. */
-static intptr_t own_active(void)
-{
-    void *(*field)(void *, const char *) = mono("mono_class_get_field_from_name");
-    void *(*vtable)(void *, void *) = mono("mono_class_vtable");
-    void (*get)(void *, void *, void *) = mono("mono_field_static_get_value");
-    void *(*domain)(void) = mono("mono_get_root_domain");
-    void *k = runtime_class("System.Windows.Forms", "System.Windows.Forms", "XplatUIX11");
-    intptr_t active = 0, focus = 0;
-    void *a = k ? field(k, "ActiveWindow") : NULL, *f = k ? field(k, "FocusWindow") : NULL;
-    if (a) get(vtable(domain(), k), a, &active);
-    if (f) get(vtable(domain(), k), f, &focus);
-    return active ? active : focus;
 }
 
 /* PostMessage through System.Windows.Forms.XplatUI.PostMessage, so the message
@@ -202,6 +187,79 @@ static intptr_t monitor_of(RECT rc, int flags)
 
 intptr_t MonitorFromPoint(POINT p, unsigned flags) { return monitor_of((RECT){ p.x, p.y, p.x + 1, p.y + 1 }, flags); }
 
+/* ---- the program's own windows in front ---- */
+
+static intptr_t ours;     /* the program's window in front, or 0 for the desk's first */
+
+/* The top-level X window of the program's form behind a handle when that form takes
+ * the front on showing (not one shown without activation, as the overlays and the
+ * note are), else 0: Launch.Front asks WinForms. */
+static intptr_t front(intptr_t h)
+{
+    static void *method;
+    void *(*get)(void *, const char *, int) = mono("mono_class_get_method_from_name");
+    void *k = runtime_class(NULL, "", "Launch");
+    if (!method && k) method = get(k, "Front", 1);
+    void *args[] = { &h };
+    intptr_t w = 0;
+    return runtime_call(method, args, &w, sizeof w) ? w : 0;
+}
+
+/* The top-level X windows showing, top first, that contain the point (all when no point). */
+static int showing(Window *out, int max, POINT *p)
+{
+    Window r, parent, *c = NULL; unsigned nc = 0; int n = 0;
+    XWindowAttributes a;
+    if (XQueryTree(dpy, DefaultRootWindow(dpy), &r, &parent, &c, &nc))
+        for (int i = (int)nc - 1; i >= 0 && n < max; i--)
+            if (XGetWindowAttributes(dpy, c[i], &a) && a.map_state == IsViewable
+                && (!p || (p->x >= a.x && p->x < a.x + a.width && p->y >= a.y && p->y < a.y + a.height))) out[n++] = c[i];
+    if (c) XFree(c);
+    return n;
+}
+
+/* Watches the X screen as a window manager would: one of the program's forms is in
+ * front once it is mapped or asked to be active (_NET_ACTIVE_WINDOW), until it is
+ * unmapped or destroyed, or a desk window comes to the front. */
+static void watch(void)
+{
+    static int watching;
+    static Atom active;
+    Window w[64]; int shown[64], n = 0;
+    XEvent e;
+    pthread_mutex_lock(&xm);
+    if (x() && !watching) {
+        watching = 1;
+        active = XInternAtom(dpy, "_NET_ACTIVE_WINDOW", False);
+        XSelectInput(dpy, DefaultRootWindow(dpy), SubstructureNotifyMask);
+        Window now[64];
+        for (int i = showing(now, 64, NULL) - 1; i >= 0; i--) { w[n] = now[i]; shown[n++] = 1; }   /* what shows already, bottom first */
+    }
+    while (dpy && n < 64 && XPending(dpy)) {
+        XNextEvent(dpy, &e);
+        if (e.type == MapNotify) { w[n] = e.xmap.window; shown[n++] = 1; }
+        else if (e.type == ClientMessage && e.xclient.message_type == active) { w[n] = e.xclient.window; shown[n++] = 1; }
+        else if (e.type == UnmapNotify) { w[n] = e.xunmap.window; shown[n++] = 0; }
+        else if (e.type == DestroyNotify) { w[n] = e.xdestroywindow.window; shown[n++] = 0; }
+    }
+    pthread_mutex_unlock(&xm);
+    for (int i = 0; i < n; i++)
+        if (shown[i] && front(w[i])) ours = w[i];
+        else if (!shown[i] && (intptr_t)w[i] == ours) ours = 0;
+}
+
+/* The program's form that a click at the point reaches, or 0: windows shown without
+ * activation let it through. */
+static intptr_t own_at(POINT p)
+{
+    Window w[64]; int n; intptr_t f = 0;
+    pthread_mutex_lock(&xm);
+    n = x() ? showing(w, 64, &p) : 0;
+    pthread_mutex_unlock(&xm);
+    for (int i = 0; i < n && !f; i++) f = front(w[i]);
+    return f;
+}
+
 /* ---- the desktop: the windows of WIN32_DESK ---- */
 
 enum { NORMAL, MAX, MIN, FULL };
@@ -210,8 +268,6 @@ typedef struct { intptr_t h; char title[256], cls[128]; RECT rc, normal; int sta
 static Win desk[64];
 static int ndesk;
 static pthread_mutex_t dm = PTHREAD_MUTEX_INITIALIZER;
-static intptr_t ours;     /* one of our own windows in front, or 0 for the desk's first */
-static intptr_t seen_active;
 
 /* Locks the desk and reads the file again: a test may have changed it. */
 static void load(void)
@@ -269,8 +325,8 @@ static void to_front(Win *w)
     Win t = *w;
     memmove(&desk[1], &desk[0], (char *)w - (char *)desk);
     desk[0] = t;
+    watch();
     ours = 0;
-    seen_active = own_active();
 }
 
 typedef BOOL (*ENUMPROC)(intptr_t h, intptr_t l);
@@ -297,13 +353,12 @@ intptr_t WindowFromPoint(POINT p)
     return h;
 }
 
-/* The desk's first window is in front, unless one of ours was activated since. */
+/* The program's window in front, else the desk's first. */
 intptr_t GetForegroundWindow(void)
 {
-    intptr_t a = own_active(), h;
+    intptr_t h;
+    watch();
     load();
-    if (a != seen_active) { seen_active = a; if (a) ours = a; }
-    if (ours && ours != a) ours = 0;
     h = ours ? ours : ndesk ? desk[0].h : 0;
     save(0);
     return h;
@@ -314,7 +369,7 @@ BOOL SetForegroundWindow(intptr_t h)
     load();
     Win *w = find(h);
     if (w) { wlog("window 0x%lx: to the front", (long)h); to_front(w); }
-    else if (h) ours = h;
+    else { intptr_t f = front(h); if (f) { watch(); ours = f; } }
     save(w != NULL);
     return h != 0;
 }
@@ -468,6 +523,7 @@ static struct { int id; HOOKPROC fn; } hooks[8];
 static struct { intptr_t hwnd; int id; unsigned mods, vk; } hotkeys[16];
 static int nhotkeys;
 static volatile unsigned char held[256];
+static volatile unsigned last_input;   /* the tick of the feed's last input line, or of its start */
 static pthread_mutex_t im = PTHREAD_MUTEX_INITIALIZER;
 static void *feed(void *);
 
@@ -530,6 +586,10 @@ static int down(int vk)
     if (vk >= 0x10 && vk <= 0x12) return held[vk] || held[0xA0 + 2 * (vk - 0x10)] || held[0xA1 + 2 * (vk - 0x10)];
     return held[vk];
 }
+
+typedef struct { unsigned size, time; } LASTINPUTINFO;
+
+BOOL GetLastInputInfo(LASTINPUTINFO *i) { i->time = last_input; return TRUE; }
 
 short GetAsyncKeyState(int vk) { return down(vk) ? (short)0x8000 : 0; }
 
@@ -595,12 +655,13 @@ static void mouse(const char *what, int msg, int data, int vk, int isdown)
     wlog("feed: %s at %d,%d -> %s", what, p.x, p.y, swallowed ? "swallowed" : "passed on");
     if (swallowed || !vk) return;
     held[vk] = isdown;
-    /* a click that reaches a window of the desk brings it to the front */
+    /* a click that reaches one of the program's forms, or else a window of the desk, brings it to the front */
     if (isdown && vk <= 4) {
-        intptr_t h = WindowFromPoint(p);
+        intptr_t own = own_at(p), h = own ? 0 : WindowFromPoint(p);
+        if (own) { watch(); ours = own; }
         load();
         Win *w = find(h);
-        if (w && w != desk) to_front(w);
+        if (w) to_front(w);
         save(w && w != desk);
     }
 }
@@ -630,6 +691,7 @@ static void line(char *l)
     char verb[16] = "", arg[16] = "";
     int a = 0, b = 0, btn;
     if (sscanf(l, "%15s", verb) < 1) return;
+    if (strcmp(verb, "sleep")) last_input = tick();
     btn = strstr(l, "left") ? 0 : strstr(l, "right") ? 1 : 2;
     if (!strcmp(verb, "move") && sscanf(l, "%*s %d %d", &a, &b) == 2) { warp(a, b); mouse("move", 0x200, 0, 0, 0); }
     else if (!strcmp(verb, "xdown") || !strcmp(verb, "xup")) {
@@ -654,6 +716,7 @@ static void *feed(void *unused)
     void *(*attach)(void *) = mono("mono_thread_attach"), *(*root)(void) = mono("mono_get_root_domain");
     void (*detach)(void *) = mono("mono_thread_detach");
     wlog("feed: reading %s", path);
+    last_input = tick();
     for (;;) {
         FILE *f = fopen(path, "r");
         struct stat st;
