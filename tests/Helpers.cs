@@ -183,6 +183,7 @@ namespace ZalbeRio.Tests
 
         public string Data { get { return Path.Combine(Home, ".local/share/Thumbtile"); } }
         public string Desk { get { return Path.Combine(Home, "desk.txt"); } }
+        public string Feed { get { return Path.Combine(Home, "feed.txt"); } }
         public string Log { get { return string.Join("\n", Server.Lines(Path.Combine(Data, "log.txt"))); } }
         public string Win32Log { get { return string.Join("\n", Server.Lines(Path.Combine(Home, "win32.log"))); } }
         public string Output { get { return string.Join("\n", Server.Lines(Path.Combine(Home, "out.txt"))); } }
@@ -193,11 +194,11 @@ namespace ZalbeRio.Tests
             Directory.CreateDirectory(Data);
             if (settings != null) File.WriteAllText(Path.Combine(Data, "settings.ini"), settings.Replace(";", "\n") + "\n");
             File.WriteAllText(Desk, desk.Replace("|", "\t"));
-            File.WriteAllText(Path.Combine(Home, "feed.txt"), "sleep 3000\n" + feed.Replace(";", "\n") + "\n");
+            File.WriteAllText(Feed, "sleep 3000\n" + feed.Replace(";", "\n") + "\n");
             if (server == null) server = own = new Server();
             var env = new Dictionary<string, string>
             {
-                { "HOME", Home }, { "WIN32_DESK", Desk }, { "WIN32_FEED", Path.Combine(Home, "feed.txt") },
+                { "HOME", Home }, { "WIN32_DESK", Desk }, { "WIN32_FEED", Feed },
                 { "WIN32_LOG", Path.Combine(Home, "win32.log") },
                 { "THUMBTILE_TRIAL_URL", server.Base + "/trial" }, { "THUMBTILE_LICENSE_URL", server.Base + "/license" },
                 { "THUMBTILE_UPDATE_URL", server.Base + "/update" },

@@ -298,7 +298,7 @@ namespace ZalbeRio.Tests
                 var before = File.ReadAllText(r.Desk);
                 File.WriteAllText(r.Desk, "0x3001\tGame\tGame\t0\t0\t1280\t800\tfull\n" + before);
                 r.Wait(() => r.Log.Contains("guard: fullscreen app in front - hooks released"), "the guard did not stand down");
-                File.AppendAllText(Path.Combine(r.Home, "feed.txt"), hold.Replace(";", "\n") + "xup 1\n");
+                File.AppendAllText(r.Feed, hold.Replace(";", "\n") + "xup 1\n");
                 Thread.Sleep(2500);
                 Assert.Equal(3, r.Log.Split('\n').Count(l => l.Contains("RESULT")));
                 Assert.EndsWith(before, File.ReadAllText(r.Desk));

@@ -248,6 +248,13 @@ static void watch(void)
         else if (!shown[i] && (intptr_t)w[i] == ours) ours = 0;
 }
 
+/* Something new is in front (0: the desk's first), after what X said before it. */
+static void bring(intptr_t f)
+{
+    watch();
+    ours = f;
+}
+
 /* The program's form that a click at the point reaches, or 0: windows shown without
  * activation let it through. */
 static intptr_t own_at(POINT p)
@@ -325,8 +332,7 @@ static void to_front(Win *w)
     Win t = *w;
     memmove(&desk[1], &desk[0], (char *)w - (char *)desk);
     desk[0] = t;
-    watch();
-    ours = 0;
+    bring(0);
 }
 
 typedef BOOL (*ENUMPROC)(intptr_t h, intptr_t l);
@@ -369,7 +375,7 @@ BOOL SetForegroundWindow(intptr_t h)
     load();
     Win *w = find(h);
     if (w) { wlog("window 0x%lx: to the front", (long)h); to_front(w); }
-    else { intptr_t f = front(h); if (f) { watch(); ours = f; } }
+    else { intptr_t f = front(h); if (f) bring(f); }
     save(w != NULL);
     return h != 0;
 }
@@ -658,7 +664,7 @@ static void mouse(const char *what, int msg, int data, int vk, int isdown)
     /* a click that reaches one of the program's forms, or else a window of the desk, brings it to the front */
     if (isdown && vk <= 4) {
         intptr_t own = own_at(p), h = own ? 0 : WindowFromPoint(p);
-        if (own) { watch(); ours = own; }
+        if (own) bring(own);
         load();
         Win *w = find(h);
         if (w) to_front(w);
