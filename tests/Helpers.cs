@@ -39,6 +39,7 @@ namespace ZalbeRio.Tests
         {
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Thumbtile", false);
             Product.DataDir = Dir;
+            File.Delete(StartupLink.LinkPath);   // no startup shortcut yet
             Settings.Load();   // an empty folder: the defaults
             Settings.Trigger = TriggerSpec.Default;
             Settings.Tap = TapAction.Maximize;

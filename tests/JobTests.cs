@@ -180,13 +180,19 @@ namespace ZalbeRio.Tests
         }
 
         [Fact]
-        public void J8_BehaviorPageStripToggleIsSaved()
+        public void J8_BehaviorPageStartAndStripTogglesAreKept()
         {
             using (new Fresh())
             {
                 var w = SettingsWindow.CreateOffscreen();
                 w.Go("behavior");
                 var card = Find<UiLabel>(w, "Show the layout strip while holding").Parent;
+                var login = card.Controls.OfType<Toggle>().First();
+                ClickAt(login, new Point(5, 5));
+                Assert.True(StartupLink.Enabled);
+                Assert.Contains("--background", File.ReadAllText(StartupLink.LinkPath));
+                ClickAt(login, new Point(5, 5));
+                Assert.False(File.Exists(StartupLink.LinkPath));
                 ClickAt(card.Controls.OfType<Toggle>().ElementAt(1), new Point(5, 5));
                 Settings.ShowStrip = true;
                 Settings.Load();

@@ -1,4 +1,5 @@
-// Stands in for Windows starting Thumbtile.exe: under Mono it gives WinForms the
+// Stands in for Windows starting Thumbtile.exe: under Mono it gives the program its own
+// command line (so Application.ExecutablePath is Thumbtile.exe), gives WinForms the
 // message-only parent Windows has (HWND_MESSAGE) and the machine id Windows keeps
 // (MachineGuid), points the server URLs at the ones named in the environment, then
 // runs the program's own Main and ends the process with it.
@@ -19,6 +20,8 @@ static class Launch
     static int Main(string[] args)
     {
         var exe = Assembly.LoadFrom(args[0]);
+        args[0] = exe.Location;
+        mono_runtime_set_main_args(args.Length, args);
         MessageParent();
         MachineGuid();
         PointAt(exe, "ZalbeRio.TrialServer", "THUMBTILE_TRIAL_URL");
@@ -40,6 +43,7 @@ static class Launch
     }
 
     [DllImport("libc")] static extern void _exit(int status);
+    [DllImport("__Internal")] static extern int mono_runtime_set_main_args(int argc, string[] argv);
 
     // Mono can't create a window under HWND_MESSAGE (-3): a hidden window of
     // its own is entered under that handle in WinForms' table of windows, so
