@@ -67,9 +67,7 @@ static unsigned release(Link *l)
     return 0;
 }
 
-static int link_query(Link *l, const GUID *iid, void **out) { return query(l, iid, out); }
 static unsigned link_addref(Link *l) { return ++l->refs; }
-static unsigned link_release(Link *l) { return release(l); }
 static int set(char **field, const WCHAR *s) { free(*field); *field = utf8(s); return S_OK; }
 static int link_description(Link *l, const WCHAR *s) { return set(&l->desc, s); }
 static int link_folder(Link *l, const WCHAR *s) { return set(&l->dir, s); }
@@ -94,12 +92,11 @@ static int file_save(void *p, const WCHAR *name, int remember)
     }
     else wlog("shell: shortcut %s not written", path);
     free(path);
-    (void)remember;
     return f ? S_OK : E_FAIL;
 }
 
 static void *const shell_slots[] = {
-    link_query, link_addref, link_release,
+    query, link_addref, release,
     not_called, not_called, not_called,                 /* GetPath, GetIDList, SetIDList */
     not_called, link_description,                       /* GetDescription, SetDescription */
     not_called, link_folder,                            /* GetWorkingDirectory, SetWorkingDirectory */
@@ -116,7 +113,6 @@ static void *const persist_slots[] = {
 
 int CoCreateInstance(const GUID *clsid, void *outer, unsigned context, const GUID *iid, void **out)
 {
-    (void)outer; (void)context;
     *out = NULL;
     if (memcmp(clsid, &CLSID_ShellLink, sizeof *clsid)) return REGDB_E_CLASSNOTREG;
     Link *l = calloc(1, sizeof *l);
