@@ -191,7 +191,7 @@ namespace ZalbeRio {
                     // The screen has no list of its own: the library in order
                     using(GraphicsPath edit = Ui.Round(new RectangleF(0.5f, 0.5f, Width - 1.5f, S(CH) - 1), 9 * K))
                     using(Pen dash = new Pen(Ui.CardEdge, 1.4f * K)) { dash.DashStyle = DashStyle.Dash; g.DrawPath(dash, edit); }
-                    Ui.Draw(g, "Every layout, in library order", Ui.F(14 * K, true), Ui.Text,
+                    using(Font title = Ui.F(14 * K, true)) Ui.Draw(g, "Every layout, in library order", title, Ui.Text,
                         new Rectangle(0, S(20), Width, S(22)), TextFormatFlags.HorizontalCenter);
                     Ui.Draw(g, "Press + on a layout below to give this monitor a shorter list of its own.", buf, Ui.Dim,
                         new Rectangle(0, S(46), Width, S(20)), TextFormatFlags.HorizontalCenter);
@@ -211,8 +211,8 @@ namespace ZalbeRio {
                             edge.DashStyle = DashStyle.Dash;
                             g.DrawPath(edge, rr);
                         }
-                        if(l == null)
-                            Ui.Draw(g, "+", Ui.F(28 * K, false), Ui.Accent,
+                        if(l == null) using(Font plus = Ui.F(28 * K, false))
+                            Ui.Draw(g, "+", plus, Ui.Accent,
                                 new Rectangle(r.X, r.Y + S(10), r.Width, S(36)), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                         else using(Font ic = Ui.Icon(22 * K))
                             Ui.Draw(g, "\uE722", ic, Ui.Accent,
@@ -244,7 +244,7 @@ namespace ZalbeRio {
                         using(SolidBrush pip = new SolidBrush(remove
                                 ? (hotButton ? Ui.Press : Ui.Card) : (hotButton ? Ui.AccentHi : Ui.Accent)))
                             g.FillEllipse(pip, b);
-                        Ui.Draw(g, remove ? (WheelMode ? "×" : "−") : "+", Ui.F(13 * K, true),
+                        using(Font sign = Ui.F(13 * K, true)) Ui.Draw(g, remove ? (WheelMode ? "×" : "−") : "+", sign,
                             remove ? Ui.Dim : Ui.OnAccent, b, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                     }
                 }

@@ -140,11 +140,12 @@ namespace ZalbeRio
                     else unread.Add(line);
                 }
             }
-            catch { }
+            catch { if (File.Exists(FilePath)) unread = null; }   // there but unreadable (locked, say)
         }
 
         private static void Save()
         {
+            if (unread == null) return;                            // a file that could not be read is not written over
             var lines = new List<string> { "# " + Product.Name + " layouts: id|L or P|name|zones. Safe to edit while the app is closed." };
             lines.AddRange(all.Select(Line));
             lines.AddRange(unread);                                // lines that could not be read are kept

@@ -230,7 +230,7 @@ namespace ZalbeRio {
             }
             if (path == null && !Discover()) { Present = false; return; }
             var h = Hid.Open(path);
-            if (h == null) { path = null; Present = false; return; }
+            if (h == null) { path = null; try { File.Delete(CachePath); } catch { } Present = false; return; }
             fs = new FileStream(h, FileAccess.ReadWrite, 20, false); Present = true;
         }
         static void Close() { try { if (fs != null) fs.Dispose(); } catch { } fs = null; }

@@ -13,6 +13,7 @@ namespace ZalbeRio
         private static Dictionary<string, string> current;              // key -> layoutId
         private static Dictionary<string, List<string>> wheels;          // key -> ids
         private static Dictionary<string, int> seen;                     // key -> library position when last used
+        private static bool indexKept, wheelKept;                        // there but unreadable: not written over
         public static int Generation;
         private static string IndexPath { get { return Product.DataFile("layouts.txt"); } }
         private static string WheelPath { get { return Product.DataFile("wheel.txt"); } }
@@ -149,6 +150,7 @@ namespace ZalbeRio
 
         private static void SaveIndex()
         {
+            if (indexKept) return;
             try
             {
                 Product.EnsureDataDir();
@@ -161,6 +163,7 @@ namespace ZalbeRio
 
         private static void SaveWheel()
         {
+            if (wheelKept) return;
             var lines = new List<string>();
             foreach (var k in current.Keys.Union(wheels.Keys))
             {
@@ -180,6 +183,7 @@ namespace ZalbeRio
             current = new Dictionary<string, string>();
             wheels = new Dictionary<string, List<string>>();
             seen = new Dictionary<string, int>();
+            indexKept = wheelKept = false;
             try
             {
                 foreach (var line in File.ReadAllLines(IndexPath))
@@ -189,7 +193,7 @@ namespace ZalbeRio
                     if (i > 0 && int.TryParse(line.Substring(i + 1), out v)) map[line.Substring(0, i)] = v;
                 }
             }
-            catch { }
+            catch { indexKept = File.Exists(IndexPath); }
             try
             {
                 foreach (var line in File.ReadAllLines(WheelPath))
@@ -203,7 +207,7 @@ namespace ZalbeRio
                     if (f.Length > 3 && int.TryParse(f[3], out m)) seen[f[0]] = m;
                 }
             }
-            catch { }
+            catch { wheelKept = File.Exists(WheelPath); }
         }
     }
 }

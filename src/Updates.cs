@@ -27,6 +27,7 @@ namespace ZalbeRio
         /// <summary>Its installer, downloaded and checked, or null.</summary>
         public static string Ready;
         private static Uri from;   // where Available's installer is
+        private static Task<string> loading;   // the check's download, which Install waits for rather than start a second
 
         /// <summary>After the delay: takes up an installer downloaded before, then, when checking
         /// is on and (force or the last check is a day old), asks the server.</summary>
@@ -56,7 +57,8 @@ namespace ZalbeRio
             }
             if (Ready == null)
             {
-                var got = from == null ? version + " has no installer address" : await Download(version, from);
+                var got = from == null ? version + " has no installer address"
+                    : await (loading != null && !loading.IsCompleted ? loading : Download(version, from));
                 Log.Write("update: " + got);
                 if (Ready == null)
                 {
@@ -128,7 +130,7 @@ namespace ZalbeRio
                     if (!a.TryGetValue("url", out u) || !(u is string)) return version + " offered without an installer address";
                     Available = version;
                     from = new Uri(new Uri(Url), (string)u);
-                    return await Download(version, from).ConfigureAwait(false);
+                    return await (loading = Download(version, from)).ConfigureAwait(false);
                 }
             }
             catch (Exception ex) { return "no answer (" + ex.GetBaseException().Message + ")"; }
@@ -168,9 +170,10 @@ namespace ZalbeRio
             }
         }
 
-        /// <summary>Null when Example Software signed the file (Authenticode, SHA-256) and it is
-        /// unchanged since; else why not. X509Certificate.CreateFromSignedFile only reads the
-        /// certificate, so the signature and the file's hash are checked here.</summary>
+        /// <summary>Null when Example Software signed the file (Authenticode, SHA-256) with a
+        /// certificate this PC trusts and it is unchanged since; else why not.
+        /// X509Certificate.CreateFromSignedFile only reads the certificate, so the signature,
+        /// its chain and the file's hash are checked here.</summary>
         private static string Unsigned(string path)
         {
             try
@@ -182,7 +185,7 @@ namespace ZalbeRio
                 if (at <= dir || size <= 8 || (long)at + size != d.Length) return "not signed";
                 var cms = new SignedCms();
                 cms.Decode(d.Skip(at + 8).Take(BitConverter.ToInt32(d, at) - 8).ToArray());
-                cms.CheckSignature(true);   // the signer's key signed what the file says of itself
+                cms.CheckSignature(false);  // the signer's key signed what the file says of itself, and a root this PC trusts vouches for it
                 var who = cms.SignerInfos[0].Certificate;
                 if (!who.Subject.Split(',').Select(p => p.Trim()).Any(p => p == "CN=Example Software" || p == "O=Example Software"))
                     return "signed by " + who.Subject;

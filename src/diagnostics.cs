@@ -155,7 +155,9 @@ namespace ZalbeRio {
 
         void Welcome() {
             PictureBox logo = new PictureBox();
-            logo.Image = AppIcon.Get(128).ToBitmap();
+            Bitmap art = AppIcon.Get(128).ToBitmap();
+            logo.Image = art;
+            logo.Disposed += (s, e) => art.Dispose();
             logo.SizeMode = PictureBoxSizeMode.Zoom;
             logo.Bounds = new Rectangle(S(40), S(66), S(72), S(72));
             logo.BackColor = Ui.Bg;

@@ -10,7 +10,8 @@
 Prints "listening on 127.0.0.1:PORT". DIR keeps trial.json and, with --version, the installer
 Thumbtile-Setup-VERSION.exe (built with mcs, signed with osslsigncode by a code-signing certificate
 "CN=Example Software, O=Example Software" made with openssl for the run). The file is read on each
-download, so a test may change it to see it refused.
+download, so a test may change it to see it refused. Thumbtile takes it only from a signer this PC
+trusts, as Windows trusts the vendor's: under Mono, `certmgr -add -c Trust DIR/signer.cer`.
 """
 import argparse, datetime, json, os, subprocess, threading
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -68,13 +69,14 @@ def license_answer(req):
 def build_installer(state, version):
     exe = os.path.join(state, "Thumbtile-Setup-%s.exe" % version)
     src, plain = os.path.join(state, "setup.cs"), os.path.join(state, "setup-unsigned.exe")
-    key, cert = os.path.join(state, "signer.key"), os.path.join(state, "signer.pem")
+    key, cert, der = (os.path.join(state, "signer." + x) for x in ("key", "pem", "cer"))
     with open(src, "w") as f:
         f.write('class Setup { static void Main(string[] a) { System.Console.WriteLine("Thumbtile %s setup " + string.Join(" ", a)); } }\n' % version)
     for cmd in (["mcs", "-out:" + plain, src],
                 ["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "2", "-keyout", key, "-out", cert,
                  "-subj", "/CN=Example Software/O=Example Software",
                  "-addext", "keyUsage=digitalSignature", "-addext", "extendedKeyUsage=codeSigning"],
+                ["openssl", "x509", "-in", cert, "-outform", "der", "-out", der],
                 ["osslsigncode", "sign", "-certs", cert, "-key", key, "-h", "sha256", "-n", "Thumbtile",
                  "-in", plain, "-out", exe + ".new"]):
         subprocess.run(cmd, check=True, stdout=subprocess.DEVNULL, stderr=subprocess.DEVNULL)

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -130,6 +131,15 @@ namespace ZalbeRio.Tests
             Base = "http://" + line.Substring("listening on ".Length);
         }
 
+        // This PC trusts the certificate the update server signs with, as Windows trusts the
+        // vendor's: it goes into the user's trusted roots until the server goes.
+        public void Trust()
+        {
+            signer = new X509Certificate2(Path.Combine(State, "signer.cer"));
+            using (var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser)) { roots.Open(OpenFlags.ReadWrite); roots.Add(signer); }
+        }
+        X509Certificate2 signer;
+
         public void PointAtMe()
         {
             TrialServer.Url = Base + "/trial";
@@ -168,6 +178,8 @@ namespace ZalbeRio.Tests
 
         public void Dispose()
         {
+            if (signer != null)
+                using (var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser)) { roots.Open(OpenFlags.ReadWrite); roots.Remove(signer); }
             Stop(p);
             Fresh.Gone(State);
         }

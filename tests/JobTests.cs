@@ -208,9 +208,13 @@ namespace ZalbeRio.Tests
                 Environment.SetEnvironmentVariable("WIN32_LOG", d.At("win32.log"));
                 try
                 {
+                    // the mouse was last found on its receiver, and is on Bluetooth now
+                    File.WriteAllText(d.At("haptic-device.txt"), @"\\?\hid#vid_046d&pid_c548&mi_02&col02#8&2b3c4d5e&0&0002#{4d1e55b2-f16f-11cf-88cb-001111000030}|2|11");
                     Haptics.Start();
                     var w = SettingsWindow.CreateOffscreen();
                     w.Go("haptics");
+                    Assert.True(Until(() => All(w).Any(c => c.Text.StartsWith("No MX Master 4 found"))), "the old path answered");
+                    Click(Find<UiButton>(w, "Detect again"));
                     Assert.True(Until(() => All(w).Any(c => c.Text == "MX Master 4 connected")), "no MX Master 4 found");
                     Assert.True(Haptics.Present);
                     Click(Find<UiButton>(w, "Test"));
@@ -343,6 +347,11 @@ namespace ZalbeRio.Tests
             using (var srv = new Server("--version 9.9.9"))
             {
                 srv.PointAtMe();
+                // signed by a certificate made for the run, one this PC does not trust yet: refused
+                Updates.CheckLater(0, true);
+                Assert.True(Until(() => d.Log.Contains("9.9.9 refused: no valid signature"), 20000), d.Log);
+                Assert.Null(Updates.Ready);
+                srv.Trust();
                 Updates.CheckLater(0, true);
                 Assert.True(Until(() => Updates.Ready != null, 20000), d.Log);
                 Assert.Equal("9.9.9", Updates.Available);

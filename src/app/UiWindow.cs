@@ -106,6 +106,8 @@ namespace ZalbeRio
             this.yes = yes;
             ShowInTaskbar = false;
             MinimizeBox = false;
+            KeyPreview = true;
+            KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) Close(); };
         }
 
         protected override void Build()
@@ -124,9 +126,6 @@ namespace ZalbeRio
             noBtn.Click += (s, e) => Close();
             Controls.Add(yesBtn);
             Controls.Add(noBtn);
-
-            KeyPreview = true;
-            KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) Close(); };
         }
 
         public static bool Ask(IWin32Window owner, string title, string body, string yes)

@@ -323,7 +323,7 @@ namespace ZalbeRio
 
             captureMsg = Add(card, "", Ui.F(13f * K, true), Ui.Bad, S(22f), ny, card.Width - S(44f));
             captureMsg.Visible = false;
-            ny = ny + S(4f);
+            ny = captureMsg.Bottom + S(4f);
 
             var learn = new UiButton(K, "Change button", ButtonKind.Primary)
             {
@@ -772,10 +772,11 @@ namespace ZalbeRio
             Fit(card, detail.Bottom);
 
             // Unsubscribes itself once the page's status label is gone.
+            var status = hapticStatus;
             Action onDetect = null;
             onDetect = () =>
             {
-                if (hapticStatus == null || hapticStatus.IsDisposed)
+                if (status.IsDisposed)
                 {
                     Haptics.DetectDone -= onDetect;
                     return;
