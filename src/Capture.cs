@@ -133,17 +133,17 @@ namespace ZalbeRio {
                 foreach (var c in ws.SelectMany(b => stacked ? new[] { b.Y, b.B } : new[] { b.X, b.R }).Distinct()
                                      .Where(c => c - lo >= 0.04 - 1e-9 && lo + len - c >= 0.04 - 1e-9)) {
                     double waste = 0;
-                    bool fitsOne = false, comfy = false, crossed = false, leftUncut = false;
+                    bool firstOwned = false, secondOwned = false, firstReached = false, secondReached = false;
                     foreach (var b in ws) {
                         double a = stacked ? b.Y : b.X, z = stacked ? b.B : b.R, span = stacked ? b.W : b.H;
                         if (a < c - 1e-9 && z > c + 1e-9) waste += Math.Min(c - a, z - c) * span * (1 + 0.5 / (1 + b.Z));
-                        if (Math.Min(z, c) - a >= z - Math.Max(a, c)) fitsOne = true; else comfy = true;
+                        if (Math.Min(z, c) - a >= z - Math.Max(a, c)) firstOwned = true; else secondOwned = true;
                         // A side no window belongs to is only kept as a gap of its own when it is wide and clear
-                        if (a < c - Merge) crossed = true;
-                        if (z > c + Merge) leftUncut = true;
+                        if (a < c - Merge) firstReached = true;
+                        if (z > c + Merge) secondReached = true;
                     }
-                    if (!fitsOne && (crossed || c - lo < BigGap)) continue;
-                    if (!comfy && (leftUncut || lo + len - c < BigGap)) continue;
+                    if (!firstOwned && (firstReached || c - lo < BigGap)) continue;
+                    if (!secondOwned && (secondReached || lo + len - c < BigGap)) continue;
                     // A lone window takes the half holding it most, since that
                     // is a fit however small the gap beside it
                     if (ws.Count == 1) waste = -Math.Max(c - lo, lo + len - c);

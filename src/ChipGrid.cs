@@ -186,14 +186,14 @@ namespace ZalbeRio {
             bool portrait = ZoneLayouts.Portrait(screen);
             ZoneLayout current = LayoutStore.Layout(screen);
             List<ZoneLayout> own = LayoutStore.OwnWheel(screen) ? LayoutStore.Wheel(screen) : null;
-            using(Font nameF = Ui.F(12 * K, true), usageF = Ui.F(10 * K, true), buf = Ui.F(12 * K, false)) {
+            using(Font nameF = Ui.F(12 * K, true), usageF = Ui.F(10 * K, true), hintF = Ui.F(12 * K, false)) {
                 if(WheelMode && items.Count == 0) {
                     // The screen has no list of its own: the library in order
-                    using(GraphicsPath edit = Ui.Round(new RectangleF(0.5f, 0.5f, Width - 1.5f, S(CH) - 1), 9 * K))
-                    using(Pen dash = new Pen(Ui.CardEdge, 1.4f * K)) { dash.DashStyle = DashStyle.Dash; g.DrawPath(dash, edit); }
+                    using(GraphicsPath outline = Ui.Round(new RectangleF(0.5f, 0.5f, Width - 1.5f, S(CH) - 1), 9 * K))
+                    using(Pen dash = new Pen(Ui.CardEdge, 1.4f * K)) { dash.DashStyle = DashStyle.Dash; g.DrawPath(dash, outline); }
                     using(Font title = Ui.F(14 * K, true)) Ui.Draw(g, "Every layout, in library order", title, Ui.Text,
                         new Rectangle(0, S(20), Width, S(22)), TextFormatFlags.HorizontalCenter);
-                    Ui.Draw(g, "Press + on a layout below to give this monitor a shorter list of its own.", buf, Ui.Dim,
+                    Ui.Draw(g, "Press + on a layout below to give this monitor a shorter list of its own.", hintF, Ui.Dim,
                         new Rectangle(0, S(46), Width, S(20)), TextFormatFlags.HorizontalCenter);
                     return;
                 }
@@ -259,7 +259,7 @@ namespace ZalbeRio {
         }
         void Badge(Graphics g, string text, Font f, RectangleF r) {
             using(GraphicsPath s = Ui.Round(r, 7 * K))
-            using(SolidBrush ch = new SolidBrush(Ui.Card)) g.FillPath(ch, s);
+            using(SolidBrush fill = new SolidBrush(Ui.Card)) g.FillPath(fill, s);
             Ui.Draw(g, text, f, Ui.Accent, Rectangle.Round(r), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
     }

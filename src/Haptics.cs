@@ -20,7 +20,7 @@ namespace ZalbeRio {
         const int RestoreAfterMs = 1500;
 
         // The control id of the Actions button
-        const byte WindowCidHi = 0x00, WindowCidLo = 0x53;
+        const byte ActionsCidHi = 0x00, ActionsCidLo = 0x53;
 
         // A tick that waited in the queue longer than this is a gesture already
         // over, so it is dropped rather than played late
@@ -203,13 +203,13 @@ namespace ZalbeRio {
                 if (r[4] == 0) return;          // not fitted, so there is no RAW_XY to clear either
                 reprog = r[4];
             }
-            byte[] g = Hid.Ask(path, new byte[] { 0x11, dev, reprog, 0x2A, WindowCidHi, WindowCidLo }, 350);
+            byte[] g = Hid.Ask(path, new byte[] { 0x11, dev, reprog, 0x2A, ActionsCidHi, ActionsCidLo }, 350);
             if (g == null) return;
             int flags = g[6];
             if ((flags & 0x10) == 0) return;
             var set = new byte[20];
-            set[0] = 0x11; set[1] = dev; set[2] = reprog; set[3] = 0x3A; set[4] = WindowCidHi; set[5] = WindowCidLo;
-            set[6] = (byte)(0x22 | (flags & 0x01)); set[7] = 0; set[8] = WindowCidLo;
+            set[0] = 0x11; set[1] = dev; set[2] = reprog; set[3] = 0x3A; set[4] = ActionsCidHi; set[5] = ActionsCidLo;
+            set[6] = (byte)(0x22 | (flags & 0x01)); set[7] = 0; set[8] = ActionsCidLo;
             fs.Write(set, 0, set.Length); fs.Flush();
             Log.Write("pointer: Actions button had RAW_XY (flags 0x" + flags.ToString("X2") +
                 ") - cleared so the cursor moves while it is held");

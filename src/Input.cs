@@ -574,9 +574,9 @@ namespace ZalbeRio
         {
             if (t.Kind == TriggerKind.Mouse)
             {
-                uint flag = (uint)t.Button;
-                Native.SendMouse(Native.MOUSEEVENTF_XDOWN, flag);
-                Native.SendMouse(Native.MOUSEEVENTF_XUP, flag);
+                uint button = (uint)t.Button;
+                Native.SendMouse(Native.MOUSEEVENTF_XDOWN, button);
+                Native.SendMouse(Native.MOUSEEVENTF_XUP, button);
             }
             else if (t.Vk == TriggerSpec.VK_CAPITAL)
             {

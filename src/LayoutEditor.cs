@@ -257,7 +257,7 @@ namespace ZalbeRio
             Selected = Screen.PrimaryScreen;
         }
 
-        private void Layout_()
+        private void PlaceBoxes()
         {
             boxes.Clear();
             Screen[] all = Screen.AllScreens;
@@ -297,7 +297,7 @@ namespace ZalbeRio
             Graphics g = e.Graphics;
             g.Clear(BackColor);
             Ui.Smooth(g);
-            Layout_();
+            PlaceBoxes();
             int n = 1;
             // number by position, left to right then top to bottom
             foreach (Screen s in Screen.AllScreens.OrderBy(x => x.Bounds.Left).ThenBy(x => x.Bounds.Top))

@@ -89,11 +89,11 @@ namespace ZalbeRio
             pressForeground = PressForeground;
             startPos = Cursor.Position;
             lastPos = startPos;
-            bool keyOnly = trigger.IsModifierOnly;
-            bool nothing = TapFor(trigger) == TapAction.PassThrough;
-            showAfterMs = keyOnly ? KeyHoldShowMs : (nothing ? TapMs : ShowMs);
-            showMove = keyOnly ? int.MaxValue : TapMove;
-            pulseAtPress = !keyOnly && !nothing;
+            bool modifierOnly = trigger.IsModifierOnly;
+            bool passesThrough = TapFor(trigger) == TapAction.PassThrough;
+            showAfterMs = modifierOnly ? KeyHoldShowMs : (passesThrough ? TapMs : ShowMs);
+            showMove = modifierOnly ? int.MaxValue : TapMove;
+            pulseAtPress = !modifierOnly && !passesThrough;
         }
 
         // The tap action for THIS gesture. A trigger that cannot be passed through

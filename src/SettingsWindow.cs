@@ -581,7 +581,7 @@ namespace ZalbeRio
             {
                 strip.Changed += (s, e) => refresh();
                 strip.LockedPicked += (s, e) => Go("license");
-                strip.NewLayout += (s, e) => { if (Open(map.Selected, null, false)) refresh(); };
+                strip.NewLayout += (s, e) => { if (OpenEditor(map.Selected, null, false)) refresh(); };
                 strip.CaptureLayout += (s, e) =>
                 {
                     status.Text = "";
@@ -643,7 +643,7 @@ namespace ZalbeRio
             };
         }
 
-        bool Open(Screen s, ZoneLayout source, bool editExisting)
+        bool OpenEditor(Screen s, ZoneLayout source, bool editExisting)
         {
             using (var ed = new LayoutEditor(s, source, editExisting))
                 return ed.ShowDialog(this) == DialogResult.OK;
@@ -666,8 +666,8 @@ namespace ZalbeRio
 
             menu.Items.Add(new ToolStripSeparator());
             if (l.Custom)
-                menu.Items.Add("Edit...").Click += (s, e) => { if (Open(sel, l, true)) refresh(); };
-            menu.Items.Add("Duplicate and edit...").Click += (s, e) => { if (Open(sel, l, false)) refresh(); };
+                menu.Items.Add("Edit...").Click += (s, e) => { if (OpenEditor(sel, l, true)) refresh(); };
+            menu.Items.Add("Duplicate and edit...").Click += (s, e) => { if (OpenEditor(sel, l, false)) refresh(); };
             if (l.Custom)
             {
                 menu.Items.Add(new ToolStripSeparator());
@@ -692,24 +692,24 @@ namespace ZalbeRio
 
             var login = new Toggle(K, StartupLink.Enabled);
             login.Changed += (s, e) => StartupLink.Set(login.On);
-            int login2 = Row(card, S(20f), "Start when I sign in",
+            int loginBottom = Row(card, S(20f), "Start when I sign in",
                 "Recommended. " + Product.Name + " waits quietly in the tray.", login);
-            Divider(card, login2 + S(14f));
+            Divider(card, loginBottom + S(14f));
 
             var strip = new Toggle(K, Settings.ShowStrip);
             strip.Changed += (s, e) => { Settings.ShowStrip = strip.On; Settings.Save(); };
-            int strip2 = Row(card, login2 + S(28f), "Show the layout strip while holding",
+            int stripBottom = Row(card, loginBottom + S(28f), "Show the layout strip while holding",
                 "The bar at the top of the monitor you point at, with every layout and which one is on.", strip);
-            Divider(card, strip2 + S(14f));
+            Divider(card, stripBottom + S(14f));
             var upd = new Toggle(K, Settings.CheckUpdates);
             upd.Changed += (s, e) =>
             {
                 Settings.CheckUpdates = upd.On; Settings.Save();
                 if (upd.On) Updates.CheckLater(0, true);
             };
-            int upd2 = Row(card, strip2 + S(28f), "Check for updates",
+            int updBottom = Row(card, stripBottom + S(28f), "Check for updates",
                 "Once a day, asks vendor.example for the latest version. A new one downloads, is checked against its Example Software signature, and installs while you are away (or on one click if Windows has to ask first). Nothing about you is sent.", upd);
-            Fit(card, upd2);
+            Fit(card, updBottom);
 
             // Restore size
             card = Card();
@@ -940,9 +940,9 @@ namespace ZalbeRio
             Add(card, "Version " + Product.DisplayVersion + "  ·  Example Software", Ui.F(13.5f * K), Ui.Dim, S(95f), S(56f));
 
             bool ua = Native.HasUIAccess;
-            var ua2 = Add(card, ua ? "Admin windows: supported" : "Admin windows: not available in this copy (use the installed app)",
+            var uaLabel = Add(card, ua ? "Admin windows: supported" : "Admin windows: not available in this copy (use the installed app)",
                 Ui.F(13f * K, true), ua ? Ui.Good : Ui.Warn, S(22f), S(96f));
-            int ny = Add(card, "Input: " + Input.HookState, Ui.F(12.5f * K), Ui.Faint, S(22f), ua2.Bottom + S(4f)).Bottom;
+            int ny = Add(card, "Input: " + Input.HookState, Ui.F(12.5f * K), Ui.Faint, S(22f), uaLabel.Bottom + S(4f)).Bottom;
             if (Updates.Available != null)
             {
                 bool ready = Updates.Ready != null;

@@ -50,9 +50,9 @@ namespace ZalbeRio
             p += 2;
             while (true)
             {
-                int c2 = s.IndexOf(':', p); if (c2 < 0) return null;
-                if (!double.TryParse(s.Substring(p, c2 - p), NumberStyles.Float, CultureInfo.InvariantCulture, out double sz) || !(sz > 0) || double.IsInfinity(sz)) return null;
-                p = c2 + 1;
+                int colon = s.IndexOf(':', p); if (colon < 0) return null;
+                if (!double.TryParse(s.Substring(p, colon - p), NumberStyles.Float, CultureInfo.InvariantCulture, out double sz) || !(sz > 0) || double.IsInfinity(sz)) return null;
+                p = colon + 1;
                 var kid = Read(s, ref p, depth + 1); if (kid == null) return null;
                 n.Kids.Add(kid); n.Sizes.Add(sz);
                 if (s[p] != ',') break; p++;

@@ -20,8 +20,8 @@ namespace ZalbeRio
         public static Icon Tray(bool paused)
         {
             var size = SystemInformation.SmallIconSize;
-            using (var base16 = Get(size.Width))
-            using (var bmp = base16.ToBitmap())
+            using (var small = Get(size.Width))
+            using (var bmp = small.ToBitmap())
             {
                 if (paused)
                     for (int y = 0; y < bmp.Height; y++)

@@ -45,10 +45,10 @@ namespace ZalbeRio
             base.OnHandleCreated(e);
             Ui.DarkTitle(Handle, Ui.Bg);
             // Correct the scale to the monitor the window actually landed on.
-            float dpi = Native.GetDpiForWindow(Handle) / 96f;
-            if (dpi > 0 && Math.Abs(dpi - K) > 0.01f)
+            float scale = Native.GetDpiForWindow(Handle) / 96f;
+            if (scale > 0 && Math.Abs(scale - K) > 0.01f)
             {
-                K = dpi;
+                K = scale;
                 ClientSize = new Size(S(baseSize.Width), S(baseSize.Height));
             }
             Rebuild();
