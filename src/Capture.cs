@@ -49,7 +49,7 @@ namespace ZalbeRio {
             var t = new SplitTree(Part(0, 0, 1, 1, snapped, 0));
             t.Normalize();
             // A zone too small to hold a window is never an improvement on it not being there
-            while (t.Count > 1 && t.Smallest() < 0.04 - 1e-9) {
+            while (t.Count > 1 && t.Smallest() < SplitTree.MinZone - 1e-9) {
                 var vs = t.Variants();
                 int k = 0;
                 for (int j = 1; j < vs.Count; j++) if (Math.Min(vs[j].W, vs[j].H) < Math.Min(vs[k].W, vs[k].H)) k = j;
@@ -131,7 +131,7 @@ namespace ZalbeRio {
                 var stacked = directions[d];
                 double lo = stacked ? y : x, len = stacked ? h : w;
                 foreach (var c in ws.SelectMany(b => stacked ? new[] { b.Y, b.B } : new[] { b.X, b.R }).Distinct()
-                                     .Where(c => c - lo >= 0.04 - 1e-9 && lo + len - c >= 0.04 - 1e-9)) {
+                                     .Where(c => c - lo >= SplitTree.MinZone - 1e-9 && lo + len - c >= SplitTree.MinZone - 1e-9)) {
                     double waste = 0;
                     bool firstOwned = false, secondOwned = false, firstReached = false, secondReached = false;
                     foreach (var b in ws) {

@@ -265,7 +265,7 @@ namespace ZalbeRio {
     }
     // A miniature screen with the restored window's share of it (W by H) centred in it.
     class RestorePreview : UiControl {
-        public double W = 0.76, H = 0.88;
+        public double W = Settings.DefaultRestoreW, H = Settings.DefaultRestoreH;
         public RestorePreview(float k) : base(k) {
             Size = new Size(S(150), S(92));
         }

@@ -580,8 +580,8 @@ namespace ZalbeRio
             }
             else if (t.Vk == TriggerSpec.VK_CAPITAL)
             {
-                Native.SendKey(0x14, false);
-                Native.SendKey(0x14, true);
+                Native.SendKey(TriggerSpec.VK_CAPITAL, false);
+                Native.SendKey(TriggerSpec.VK_CAPITAL, true);
             }
         }
 

@@ -64,7 +64,7 @@ namespace ZalbeRio
             var refused = Placement.Refuse(target);
             if (refused != null)
             {
-                if (trigger.Kind == TriggerKind.Mouse || trigger.Vk == 0x14)
+                if (trigger.Kind == TriggerKind.Mouse || trigger.Vk == TriggerSpec.VK_CAPITAL)
                     Input.PassThrough(trigger);
                 Report("RESULT skipped - " + refused, "");
                 return;
@@ -307,7 +307,7 @@ namespace ZalbeRio
             if (tap == TapAction.PassThrough)
             {
                 End();
-                if (Trigger.Kind == TriggerKind.Mouse || Trigger.Vk == 0x14)
+                if (Trigger.Kind == TriggerKind.Mouse || Trigger.Vk == TriggerSpec.VK_CAPITAL)
                     Input.PassThrough(Trigger);
                 Report("RESULT ok - tap: passed through (" + Trigger.PassThroughLabel + ")", took);
                 return;

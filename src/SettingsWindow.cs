@@ -341,10 +341,10 @@ namespace ZalbeRio
             foreach (var p in new[] {
                 Tuple.Create("Back button",    TriggerSpec.MouseButton(1)),
                 Tuple.Create("Forward button", TriggerSpec.MouseButton(2)),
-                Tuple.Create("F13",            TriggerSpec.Key(124, 0)),
-                Tuple.Create("Right Ctrl",     TriggerSpec.Key(163, 0)),
-                Tuple.Create("Alt",            TriggerSpec.Key(0,   1)),
-                Tuple.Create("Caps Lock",      TriggerSpec.Key(20,  0))})
+                Tuple.Create("F13",            TriggerSpec.Key(TriggerSpec.VK_F13, 0)),
+                Tuple.Create("Right Ctrl",     TriggerSpec.Key(Vk.RCONTROL, 0)),
+                Tuple.Create("Alt",            TriggerSpec.Key(0, TriggerSpec.MOD_ALT)),
+                Tuple.Create("Caps Lock",      TriggerSpec.Key(Vk.CAPITAL, 0))})
             {
                 bool selected = t.SameAs(p.Item2);
                 var b = new UiButton(K, p.Item1, selected ? ButtonKind.Primary : ButtonKind.Secondary)
@@ -415,7 +415,7 @@ namespace ZalbeRio
                     + (t.Button == 1 ? "Back" : "Forward") + " unless you choose that below.";
             if (t.IsModifierOnly)
                 return "Hold the key on its own, point, let go. Pressing another key while holding it (a shortcut like Ctrl+C) cancels, so your shortcuts keep working.";
-            if (t.Vk == 20)
+            if (t.Vk == Vk.CAPITAL)
                 return "Hold Caps Lock, point, let go. Caps Lock no longer toggles on a hold.";
             return "A hotkey. Press it from the keyboard, or map a mouse button to it in your mouse's app (see below).";
         }
