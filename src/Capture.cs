@@ -42,10 +42,9 @@ namespace ZalbeRio {
         public static SplitTree Build(List<WinBox> frontToBack, out List<WinBox> used) {
             var ws = frontToBack.Select(Clip).Where(w => w != null && w.W >= MinWindow && w.H >= MinWindow).ToList();
             for (int k = 0; k < ws.Count; k++) ws[k].Z = k;
-            var vis = Visible(ws);
-            used = vis;
-            if (vis.Count == 0) return null;
-            var snapped = SnapEdges(vis);
+            used = Visible(ws);
+            if (used.Count == 0) return null;
+            var snapped = SnapEdges(used);
             var t = new SplitTree(Part(0, 0, 1, 1, snapped, 0));
             t.Normalize();
             // A zone too small to hold a window is never an improvement on it not being there

@@ -202,9 +202,9 @@ namespace ZalbeRio {
 
             Add("No spare button? Hold a key instead:", Ui.F(13.5f * K, false), Ui.Dim, S(40), y + S(8));
             TriggerSpec[] presets = {
-                TriggerSpec.Key(ZalbeRio.Vk.RCONTROL, 0),
+                TriggerSpec.Key(Vk.RCONTROL, 0),
                 TriggerSpec.Key(0, TriggerSpec.MOD_ALT),
-                TriggerSpec.Key(ZalbeRio.Vk.CAPITAL, 0),
+                TriggerSpec.Key(Vk.CAPITAL, 0),
                 TriggerSpec.Key(0, TriggerSpec.MOD_CTRL | TriggerSpec.MOD_ALT) };
             string[] names = { "Right Ctrl", "Alt", "Caps Lock", "Ctrl + Alt" };
             int px = S(300);

@@ -22,8 +22,7 @@ namespace ZalbeRio
             if (cache == null) cache = Load();
             string name;
             if (cache.TryGetValue(s.DeviceName, out name) && !string.IsNullOrEmpty(name)) return name;
-            string g = s.DeviceName.Replace("\\\\.\\DISPLAY", "");
-            return "Display " + g;
+            return "Display " + s.DeviceName.Replace("\\\\.\\DISPLAY", "");
         }
 
         static Dictionary<string, string> Load()
@@ -35,7 +34,7 @@ namespace ZalbeRio
                 if (GetDisplayConfigBufferSizes(QDC_ONLY_ACTIVE_PATHS, out np, out nm) != 0) return m;
                 var paths = new PATH[np]; var modes = new MODE[nm];
                 if (QueryDisplayConfig(QDC_ONLY_ACTIVE_PATHS, ref np, paths, ref nm, modes, IntPtr.Zero) != 0) return m;
-                for (int i = 0; i < (int)np; i++)
+                for (int i = 0; i < np; i++)
                 {
                     var src = new SOURCE_NAME();
                     src.H.Type = DISPLAYCONFIG_DEVICE_INFO_GET_SOURCE_NAME;

@@ -355,8 +355,7 @@ namespace ZalbeRio
                 b.Size = new Size(b.Measure() - S(10f), S(30f));
                 if (px + b.Width > card.Width - S(22f)) { px = S(122f); py += S(38f); }
                 b.Location = new Point(px, py);
-                var spec = p.Item2;
-                if (!selected) b.Click += (s, e) => SetTrigger(spec);
+                if (!selected) b.Click += (s, e) => SetTrigger(p.Item2);
                 card.Controls.Add(b);
                 px = b.Right + S(8f);
             }

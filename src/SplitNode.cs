@@ -29,7 +29,7 @@ namespace ZalbeRio
         }
     }
 
-    // One draggable seam in the rendered tree. Vertical === a vertical line, i.e. a
+    // One draggable seam in the rendered tree. Vertical means a vertical line, i.e. a
     // boundary between side-by-side cells.
     internal class Divider
     {
