@@ -55,9 +55,10 @@ static void nap(int ms)
     while (nanosleep(&t, &t) && errno == EINTR) ;
 }
 
+/* GetTickCount's clock: the one Mono's Environment.TickCount reads, so no input is later than now. */
 static unsigned tick(void)
 {
-    struct timespec ts; clock_gettime(CLOCK_MONOTONIC, &ts);
+    struct timespec ts; clock_gettime(CLOCK_MONOTONIC_COARSE, &ts);
     return (unsigned)(ts.tv_sec * 1000 + ts.tv_nsec / 1000000);
 }
 
